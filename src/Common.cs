@@ -5,7 +5,6 @@ using BepInEx.Configuration;
 using HarmonyLib;
 using Jotunn.Utils;
 using UnityEngine;
-using UnityEngine.Rendering;
 
 namespace CysaLia.BetterPaths
 {

@@ -1,6 +1,5 @@
 using System;
 using HarmonyLib;
-using Jotunn.Managers;
 using UnityEngine;
 
 namespace CysaLia.BetterPaths
