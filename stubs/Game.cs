@@ -31,9 +31,8 @@ public static class World
         var stone = new ItemDrop();
         stone.m_itemData.m_shared.m_name = Stone;
         ObjectDB.instance = new ObjectDB();
-        ObjectDB.instance.Add(HoePiece("path_v2", TerrainOp.PaintType.Dirt, null).gameObject);
-        ObjectDB.instance.Add(HoePiece("paved_road_v2", TerrainOp.PaintType.Paved, stone).gameObject);
-        ObjectDB.instance.GetPrefab("paved_road_v2").GetComponent<Piece>().m_ghostAtFeet = true;
+        ObjectDB.instance.Add(HoePiece("path_v2", TerrainOp.PaintType.Dirt, null, ghostAtFeet: false));
+        ObjectDB.instance.Add(HoePiece("paved_road_v2", TerrainOp.PaintType.Paved, stone, ghostAtFeet: true));
 
         GameCamera.instance = new GameObject("Camera").AddComponent<GameCamera>();
         Player player = new GameObject("Player").AddComponent<Player>();
@@ -46,17 +45,18 @@ public static class World
     internal static float FlatDistance(Vector3 a, Vector3 b) => new Vector2(a.x - b.x, a.z - b.z).magnitude;
 
     // A prefab: inactive, so its components wake only in the copies placed from it.
-    private static Piece HoePiece(string name, TerrainOp.PaintType paint, ItemDrop cost)
+    private static GameObject HoePiece(string name, TerrainOp.PaintType paint, ItemDrop cost, bool ghostAtFeet)
     {
         var prefab = new GameObject(name);
         prefab.SetActive(false);
         var piece = prefab.AddComponent<Piece>();
         piece.m_resources = cost == null ? new Piece.Requirement[0] : new[] { new Piece.Requirement { m_resItem = cost, m_amount = 1 } };
+        piece.m_ghostAtFeet = ghostAtFeet;
         prefab.AddComponent<TerrainOp>().m_settings = new TerrainOp.Settings
         {
             m_paintCleared = true, m_paintType = paint, m_paintRadius = 2f, m_paintStrength = 1f,
         };
-        return piece;
+        return prefab;
     }
 }
 
