@@ -202,14 +202,14 @@ namespace CysaLia.BetterPaths
                 if (hi.x < c.x - half || lo.x > c.x + half || hi.y < c.z - half || lo.y > c.z + half) continue;
                 // This creates the TerrainComp if needed, so a heightmap with no edits yet can
                 // still receive the strip.
-                ZNetView comp = Access.TerrainView(map.GetAndCreateTerrainCompiler());
-                if (comp == null || !comp.IsValid()) continue;
+                ZNetView view = Access.TerrainView(map.GetAndCreateTerrainCompiler());
+                if (view == null || !view.IsValid()) continue;
 
                 // Each package starts with the version, because OnGrade reads the version first.
                 var pkg = new ZPackage();
                 pkg.Write(DataVersion);
                 strip.Write(pkg);
-                comp.InvokeRPC(RpcName, pkg);
+                view.InvokeRPC(RpcName, pkg);
             }
         }
 
