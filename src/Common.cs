@@ -302,12 +302,12 @@ namespace CysaLia.BetterPaths
                         : map.GetHeight(x, z) - level[i] - smooth[i];
                     float targetBase = ground != null ? ground.LimitBase[i] : now;
                     // Never pull the ground further than a normal dig, or the grading fights it back.
-                    float lo2 = targetBase - MaxChange;
-                    float hi2 = targetBase + MaxChange;
+                    float lowest = targetBase - MaxChange;
+                    float highest = targetBase + MaxChange;
                     // The current edited height is blended toward the strip height by weight w,
                     // and both ends are clamped to base ±8. For example, base 10, target 20 and w
                     // = 1 give 18.
-                    float wanted = Mathf.Clamp(Mathf.Lerp(Mathf.Clamp(now + level[i] + smooth[i], lo2, hi2), height - origin.y, w), lo2, hi2);
+                    float wanted = Mathf.Clamp(Mathf.Lerp(Mathf.Clamp(now + level[i] + smooth[i], lowest, highest), height - origin.y, w), lowest, highest);
                     // Level is stored as a delta from the bare ground. Smooth is zeroed so it
                     // cannot stack on top of the grade.
                     level[i] = wanted - now;
